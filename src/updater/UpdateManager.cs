@@ -400,7 +400,7 @@ namespace Updater
                     Log.Write("Cleanup error:" + ex.ToString());                    
                     return;
                 }
-                if (!File.Exists(AppDir + "\\backup.zip"))
+                if (!File.Exists(Path.Combine(AppDir, "backup.zip")))
                 {
                     //нет файла бекапа
                     Log.Write("Can't find backup file. Finishing...");
@@ -408,7 +408,7 @@ namespace Updater
                 }
 
                 Log.Write("Loading backup file...");
-                var updateBackup = ZipFile.Read(AppDir + "\\backup.zip");
+                var updateBackup = ZipFile.Read(Path.Combine(AppDir, "backup.zip"));
                 Log.Write("Backup file loaded");
 
                 Log.Write("Changing status");
