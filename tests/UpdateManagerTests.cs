@@ -10,7 +10,7 @@ namespace Updater.Tests
     // Log статический: тесты этого класса идут друг за другом
     public class UpdateManagerTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string root = Path.Combine(Path.GetTempPath(), "update-" + Path.GetRandomFileName());
         private readonly ManualResetEventSlim finished = new ManualResetEventSlim();
         private bool restart;
 
@@ -20,9 +20,11 @@ namespace Updater.Tests
             Directory.CreateDirectory(Path.Combine(root, "work"));
             File.WriteAllText(Path.Combine(root, "app", "old.txt"), "old");
             File.WriteAllText(Path.Combine(root, "app", "a.txt"), "old a");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "app", "sub")).FullName, "b.txt"), "old b");
             using (var zip = new ZipFile())
             {
                 zip.AddEntry("a.txt", "new a");
+                zip.AddEntry("sub/b.txt", "new b");
                 for (int i = 0; i < extraEntries; i++)
                     zip.AddEntry("f" + i + ".txt", new string('x', 10000));
                 zip.Save(Path.Combine(root, "work", "update.zip"));
@@ -45,12 +47,13 @@ namespace Updater.Tests
         {
             Assert.Equal("old", File.ReadAllText(Path.Combine(root, "app", "old.txt")));
             Assert.Equal("old a", File.ReadAllText(Path.Combine(root, "app", "a.txt")));
+            Assert.Equal("old b", File.ReadAllText(Path.Combine(root, "app", "sub", "b.txt")));
         }
 
         [Fact]
         public void FailedUpdateIsRolledBack()
         {
-            Prepare("-old.txt;+a.txt;+missing.txt;").Start();
+            Prepare("-old.txt;+a.txt;+sub\\b.txt;+missing.txt;").Start();
 
             Assert.True(finished.Wait(30000));
             Assert.True(restart);

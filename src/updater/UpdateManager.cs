@@ -170,12 +170,13 @@ namespace Updater
                 string backupFileName = Path.Combine(AppDir, "backup.zip");
                 var backup = new ZipFile(Encoding.UTF8);
 
-                string[] fileNames = Directory.GetFiles(AppDir);
+                string[] fileNames = Directory.GetFiles(AppDir, "*", SearchOption.AllDirectories).Select(x => x.Substring(AppDir.Length)).ToArray();
 
                 //не кладем в бекап файлы бекапа и файлы обновления
                 var fileList = fileNames.Where(x => !x.Contains("backup") && !x.Contains("update") && !x.Contains("vshost"));
 
-                backup.AddFiles(fileList, "\\");
+                foreach (var fileName in fileList)
+                    backup.AddFile(AppDir + fileName, Path.GetDirectoryName(fileName));
                 try
                 {
                     // сохраняем архив бэкапа
