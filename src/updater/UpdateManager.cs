@@ -296,7 +296,6 @@ namespace Updater
                             Utils.CreateDirectory(Path.GetDirectoryName(file));
 
                         using (var output = new FileStream(file, FileMode.Create, FileAccess.Write))
-                        using (var input = entry.InputStream)
                             entry.Extract(output);
 
                         Log.Write("File extracted: " + entry.FileName);
@@ -446,7 +445,6 @@ namespace Updater
                             Utils.CreateDirectory(Path.GetDirectoryName(file));
 
                         using (var output = new FileStream(file, FileMode.Create, FileAccess.Write))
-                        using (var input = entry.InputStream)
                             entry.Extract(output);
 
                         Log.Write("Restored file: " + entry.FileName);
