@@ -436,7 +436,7 @@ namespace Updater
                             continue;
                         }
 
-                        if (System.IO.File.Exists(file))
+                        if (File.Exists(file))
                         {
                             File.SetAttributes(file, FileAttributes.Normal);
                             File.Delete(file);
